@@ -11,7 +11,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
     {
         const string TilesetVersion = "1";
         const int TilesetVersionInt = 1;
-        const string GraphicsDirectory = @"Graphics\System";
+        static readonly string GraphicsDirectory = Path.Combine("Graphics", "System");
         const string TilesetXmlFileName = "TilesetEx.xml";
         const string TilesetTempFileName = "TilesetEx.$$$";
         const string TilesetRvdata = "TilesetEx.rvdata";

@@ -218,6 +218,11 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
                 File.Copy(tilesetTemp, tilesetPath, true);
                 File.Delete(tilesetTemp);
             }
+            else if (fs != null)
+            {
+                // 書込み途中で失敗した一時ファイルを残すと、次の保存が CreateNew で失敗します
+                File.Delete(tilesetTemp);
+            }
 
             return savedFlag;
         }

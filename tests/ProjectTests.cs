@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
@@ -113,6 +114,40 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool.Tests
 
 				Assert.False(CurrentProject.Save());
 				Assert.Equal(saved, File.ReadAllBytes(project.DataFile("TilesetEx.rvdata")));
+			}
+		}
+
+		static void Run(string command, string arguments)
+		{
+			using (Process process = Process.Start(new ProcessStartInfo(command, arguments) { UseShellExecute = false }))
+			{
+				process.WaitForExit();
+				Assert.Equal(0, process.ExitCode);
+			}
+		}
+
+		[Fact]
+		public void SaveOnFullDiskLeavesNoTempFileThatStopsTheNextSave()
+		{
+			using (TestProject project = new TestProject())
+			{
+				CurrentProject.ProjectPath = project.ProjectFile;
+				CurrentProject.Load();
+
+				// Data/ on a 128 KiB tmpfs (mount needs root) with 8 KiB left: the temp file does not fit.
+				string data = Path.Combine(project.Folder, "Data");
+				Run("mount", "-t tmpfs -o size=128k tmpfs " + data);
+				try
+				{
+					File.WriteAllBytes(project.DataFile("filler"), new byte[120 * 1024]);
+					Assert.False(CurrentProject.Save());
+					File.Delete(project.DataFile("filler"));
+					Assert.True(CurrentProject.Save());
+				}
+				finally
+				{
+					Run("umount", data);
+				}
 			}
 		}
 

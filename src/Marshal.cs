@@ -190,6 +190,20 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
 
 				fs.WriteByte(c);
 			}
+			else
+			{
+				//下位バイトから、残りが 0（負なら -1）になるまでのバイト数と値
+				byte[] buf = new byte[4];
+				int len = 0;
+				do
+				{
+					buf[len++] = (byte)(n & 0xff);
+					n >>= 8;
+				} while (n != 0 && n != -1);
+
+				fs.WriteByte((byte)((n < 0) ? -len : len));
+				fs.Write(buf, 0, len);
+			}
 		}
 
 		#endregion

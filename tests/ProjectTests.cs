@@ -152,6 +152,27 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool.Tests
 		}
 
 		[Fact]
+		public void DumpFixnumWritesLengthAndBytesOutsideOneByteRange()
+		{
+			string path = Path.GetTempFileName();
+			try
+			{
+				using (FileStream fs = new FileStream(path, FileMode.Create))
+				{
+					Marshal.DumpFixnum(fs, 123);
+					Marshal.DumpFixnum(fs, 300);
+					Marshal.DumpFixnum(fs, -124);
+				}
+				// Ruby: Marshal.dump(123), (300), (-124) less the version bytes.
+				Assert.Equal(new byte[] { 0x69, 0x01, 0x7b, 0x69, 0x02, 0x2c, 0x01, 0x69, 0xff, 0x84 }, File.ReadAllBytes(path));
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
+		[Fact]
 		public void SettingsSaveThenLoadKeepsValues()
 		{
 			Settings.Initialize();

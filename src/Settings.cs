@@ -218,7 +218,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
 
 			//----
 			string s = Application.ProductVersion;
-			return regex.Match( s ).Result("${M}.${m}${r}") + AppendVersion;
+			return regex.Match( s ).Result("${M}.${m}.${r}") + AppendVersion;
 		}
 
 		/// <summary>

@@ -607,8 +607,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
             // This value is written as the length prefix of the table data. It equals 20 header
             // bytes plus the 0x4000 bytes of values (20 + 16384 = 16404). Change it together with
             // the values array size.
-            short num = 16404;
-            Marshal.DumpShortWithLength(fs, num);
+            Marshal.DumpShortWithLength(fs, 16404);
             // The five ints are the dimension count, the X size (8192), the Y size, the Z size and
             // the total element count. They must describe exactly 8192 entries to match the array
             // written afterwards.
@@ -642,7 +641,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
             Marshal.DumpChar(fs, ';');
             // This is written by hand as the length of the table data symbol, before the shared
             // table header.
-            fs.WriteByte((byte)7);
+            fs.WriteByte(7);
             CurrentProject.DumpTilesetTableHeader(fs);
 
             byte[] values = new byte[0x4000];
@@ -705,27 +704,27 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
             if (!File.Exists(tilesetPath))
                 return false;
 
-            bool flag = true;
+            bool loaded = true;
             FileStream fs = null;
             try
             {
                 fs = new FileStream(tilesetPath, FileMode.Open);
-                flag = CurrentProject.LoadTilesetMarshalFile(fs);
+                loaded = CurrentProject.LoadTilesetMarshalFile(fs);
             }
             catch (FileNotFoundException)
             {
-                flag = false;
+                loaded = false;
             }
             catch (IOException)
             {
-                flag = false;
+                loaded = false;
             }
             finally
             {
                 if (fs != null)
                     fs.Close();
             }
-            return flag;
+            return loaded;
         }
 
         /// <summary>
@@ -894,27 +893,27 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
             if (!File.Exists(systemPath))
                 return false;
 
-            bool flag = true;
+            bool loaded = true;
             FileStream fs = null;
             try
             {
                 fs = new FileStream(systemPath, FileMode.Open);
-                flag = CurrentProject.LoadSystemMarshalFile(fs);
+                loaded = CurrentProject.LoadSystemMarshalFile(fs);
             }
             catch (FileNotFoundException)
             {
-                flag = false;
+                loaded = false;
             }
             catch (IOException)
             {
-                flag = false;
+                loaded = false;
             }
             finally
             {
                 if (fs != null)
                     fs.Close();
             }
-            return flag;
+            return loaded;
         }
 
         /// <summary>
@@ -948,10 +947,9 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
         /// <returns>認識できたかどうか</returns>
         static bool RecognizeSystemSymbol(FileStream fs, string symbol)
         {
-            string name;
             // Only @passages is accepted. Any other symbol returns false, and the caller keeps
             // scanning.
-            return ((name = symbol) != null && name == "@passages" && LoadSystemPassage(fs));
+            return (symbol == "@passages" && LoadSystemPassage(fs));
         }
 
         /// <summary>

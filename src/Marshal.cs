@@ -128,7 +128,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
 		/// <param name="n">書き出す Short 整数値</param>
 		public static void DumpShortWithLength(FileStream fs, short n)
 		{
-			fs.WriteByte((byte)2);
+			fs.WriteByte(2);
 
 			for (int i = 0; i < 2; i++)
 			{

@@ -191,8 +191,8 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
                 // save. Saving then fails until that file is removed.
                 fs = new FileStream(tilesetTemp, FileMode.CreateNew);
                 // The order is fixed by the file format: header, then @passages, then
-                // @terrain_tags, then @version. The header's trailing byte 8 appears to be the
-                // instance variable count of the serialized object.
+                // @terrain_tags, then @version. The header ends with the instance variable count of
+                // the serialized object.
                 DumpHeader(fs);
                 DumpPassageTable(fs);
                 DumpTerrainTagTable(fs);
@@ -540,7 +540,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
         {
             byte[] header = Encoding.ASCII.GetBytes("\x04\x08o:\x11RPG::Tileset");
             fs.Write(header, 0, header.GetLength(0));
-            fs.WriteByte((byte)8);
+            fs.WriteByte(Marshal.RPG_Tileset_InstanceVariables);
         }
 
         /// <summary>
@@ -585,7 +585,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
                         break;
                 }
                 start = j * 0x100;
-                for (int i = 0; i < 256; i++)
+                for (int i = 0; i < Tileset.TileInfoTableSize; i++)
                     values[(start + i) * 2] = (byte)info.TileInfos[i].Passage;
             }
 
@@ -612,10 +612,10 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
             // the total element count. They must describe exactly 8192 entries to match the array
             // written afterwards.
             Marshal.DumpInt(fs, 1);
-            Marshal.DumpInt(fs, 8192);
+            Marshal.DumpInt(fs, Marshal.TableSize);
             Marshal.DumpInt(fs, 1);
             Marshal.DumpInt(fs, 1);
-            Marshal.DumpInt(fs, 8192);
+            Marshal.DumpInt(fs, Marshal.TableSize);
         }
 
         /// <summary>
@@ -662,7 +662,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
                         break;
                 }
                 start = j * 0x100;
-                for (int i = 0; i < 256; i++)
+                for (int i = 0; i < Tileset.TileInfoTableSize; i++)
                     values[(start + i) * 2] = (byte)info.TileInfos[i].TerrainTag;
             }
 
@@ -803,7 +803,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
                         break;
                 }
                 start = j * 0x100;
-                for (int i = 0; i < 256; i++)
+                for (int i = 0; i < Tileset.TileInfoTableSize; i++)
                     info.TileInfos[i].Passage = (PassageFlags)values[(start + i) * 2];
             }
 
@@ -846,7 +846,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
                         break;
                 }
                 start = j * 0x100;
-                for (int i = 0; i < 256; i++)
+                for (int i = 0; i < Tileset.TileInfoTableSize; i++)
                     info.TileInfos[i].TerrainTag = values[(start + i) * 2];
             }
 
@@ -981,7 +981,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
                         break;
                 }
                 start = j * 0x100;
-                for (int i = 0; i < 256; i++)
+                for (int i = 0; i < Tileset.TileInfoTableSize; i++)
                     info.TileInfos[i].SystemPassage = (SystemPassageFlags)values[(start + i) * 2];
             }
 

@@ -174,7 +174,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
 		public static void Initialize()
 		{
 			//----
-			BackgroundHatchStyle = HatchStyle.LargeCheckerBoard;
+			BackgroundHatchStyle = SystemData.Hatch.Style;
 			BackgroundHatchColor = SystemData.Hatch.Color;
 
 			//----

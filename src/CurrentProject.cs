@@ -639,8 +639,8 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
             // through DumpSymbol. Both serializations have to match what the loader skips: 31
             // header bytes for passages and 26 for terrain tags.
             Marshal.DumpChar(fs, ';');
-            // This is written by hand as the length of the table data symbol, before the shared
-            // table header.
+            // After ';', this byte is the Fixnum 2: a link back to the third symbol in the file,
+            // Table, which DumpPassageTable wrote after RPG::Tileset and @passages.
             fs.WriteByte(7);
             CurrentProject.DumpTilesetTableHeader(fs);
 

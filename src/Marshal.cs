@@ -30,7 +30,7 @@ namespace TELSALIX.BELBEDOR.Tkool.VXTilesetTool
 
 		/// <summary>@passages の識別シンボル </summary>
 		public const string PassageName = "@passages";
-		/// <summary>@tag_terrain の識別シンボル </summary>
+		/// <summary>@terrain_tags の識別シンボル </summary>
 		public const string TerrainTagName = "@terrain_tags";
 
 		/// <summary>@version の識別シンボル</summary>
